@@ -68,4 +68,76 @@ public sealed class MainFormTests : IDisposable
         Assert.Equal("Candidate Dashboard | RenraLor", form.Text);
         Assert.False(Tool("Back").Enabled || Tool("Forward").Enabled);
     }
+
+    [Fact]
+    public void BackAndForwardWalkTheHistory()
+    {
+        Assert.Equal(Connected, Follow("Course: Web Basics"));
+        Assert.Equal("Web Basics | RenraLor", form.Text);
+        Press("Back");
+        Assert.Equal("Candidate Dashboard | RenraLor", form.Text);
+        Press("Forward");
+        Assert.Equal("Web Basics | RenraLor", form.Text);
+    }
+
+    [Fact]
+    public void HomeReturnsToTheDashboard()
+    {
+        Follow("Course: Web Basics");
+        Assert.Equal(Connected, Press("Home"));
+        Assert.Equal("Candidate Dashboard | RenraLor", form.Text);
+    }
+
+    [Fact]
+    public void RefreshFetchesThePageAgain()
+    {
+        var page = Path.Combine(Portal, "lms", "index.html");
+        var html = File.ReadAllText(page);
+        try
+        {
+            File.WriteAllText(page, html.Replace("<title>Candidate Dashboard", "<title>Renamed Dashboard"));
+            Assert.Equal(Connected, Press("Refresh"));
+            Assert.Equal("Renamed Dashboard | RenraLor", form.Text);
+        }
+        finally { File.WriteAllText(page, html); }
+    }
+
+    [Fact]
+    public void NewWindowLinkOpensInTheSameView()
+    {
+        Assert.Equal(Connected, Follow("Timetable"));
+        Assert.Equal("RenraLor | Candidate App", form.Text);
+    }
+
+    [Fact]
+    public void OtherSchemesAreKeptOutOfTheView()
+    {
+        Link("Archive (FTP)").PerformClick();
+        Assert.Equal("Page unavailable. Check internet connection, then Refresh.", Status); // cancelled at once: nothing is fetched
+        Assert.Equal("Candidate Dashboard | RenraLor", form.Text);
+    }
+
+    [Fact]
+    public void DownloadsGoToTheDownloadsFolder()
+    {
+        var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+        var first = Path.Combine(downloads, "syllabus.pdf");
+        var second = Path.Combine(downloads, "syllabus (1).pdf");
+        try
+        {
+            Assert.Equal("Downloading to Downloads: syllabus.pdf", Follow("Syllabus (PDF)"));
+            Assert.Equal("Downloading to Downloads: syllabus (1).pdf", Follow("Syllabus (PDF)"));
+            var served = File.ReadAllBytes(Path.Combine(Portal, "lms", "files", "syllabus.pdf"));
+            Assert.All(new[] { first, second }, file => Assert.Equal(served, File.ReadAllBytes(file)));
+            Assert.Equal("Candidate Dashboard | RenraLor", form.Text);
+        }
+        finally { File.Delete(first); File.Delete(second); }
+    }
+
+    [Fact]
+    public void MissingPageKeepsThePage()
+    {
+        Assert.Equal("Page unavailable. Check internet connection, then Refresh.", Follow("Old results"));
+        Assert.Equal("Candidate Dashboard | RenraLor", form.Text);
+    }
 }
