@@ -22,17 +22,21 @@ public sealed class MainFormTests : IDisposable
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         server = Process.Start(new ProcessStartInfo("python3", $"-m http.server {port} --bind 127.0.0.1 --directory \"{Portal}\"") { UseShellExecute = false, RedirectStandardError = true });
-        Until(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } });
-        Environment.SetEnvironmentVariable("WEBVIEW2_HOST_MAP", $"https://learning-portal.example/=http://127.0.0.1:{port}/");
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        form = new MainForm();
-        form.Show();
-        Until(() => Status != "Starting RenraLor…" && Status != "Loading…");
+        try
+        {
+            Until(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } });
+            Environment.SetEnvironmentVariable("WEBVIEW2_HOST_MAP", $"https://learning-portal.example/=http://127.0.0.1:{port}/");
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            form = new MainForm();
+            form.Show();
+            Until(() => Status != "Starting RenraLor…" && Status != "Loading…");
+        }
+        catch { Dispose(); throw; }
     }
 
     public void Dispose()
     {
-        form.Dispose();
+        form?.Dispose();
         server.Kill();
         server.WaitForExit();
     }
