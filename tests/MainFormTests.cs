@@ -127,6 +127,7 @@ public sealed class MainFormTests : IDisposable
         var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
         var first = Path.Combine(downloads, "syllabus.pdf");
         var second = Path.Combine(downloads, "syllabus (1).pdf");
+        Assert.False(File.Exists(first) || File.Exists(second), "move the syllabus files out of Downloads first");
         try
         {
             Assert.Equal("Downloading to Downloads: syllabus.pdf", Follow("Syllabus (PDF)"));
